@@ -17,6 +17,7 @@ namespace IF.APM.Client.Direct
     {
         private readonly ILogger _log;
         private readonly BlockingCollection<MessageEnvelope> _queue = new BlockingCollection<MessageEnvelope>();
+        private readonly Task _processing;
 
         public HighSpeedDiagnosticClient(ILogger log,
             IConnection connection,
@@ -27,8 +28,8 @@ namespace IF.APM.Client.Direct
         {
             _log = log;
 
-            Task.Factory.StartNew(async () => { await ProcessQueueAsync().ConfigureAwait(false); },
-                System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default);
+            _processing = Task.Factory.StartNew(async () => { await ProcessQueueAsync().ConfigureAwait(false); },
+                System.Threading.CancellationToken.None, TaskCreationOptions.LongRunning, TaskScheduler.Default).Unwrap();
         }
 
         private async Task ProcessQueueAsync()
@@ -69,6 +70,8 @@ namespace IF.APM.Client.Direct
                 catch (Exception ex)
                 {
                     _log.LogError(ex, "Failed to start highspeed client");
+                    if (_queue.IsAddingCompleted) break;
+                    await Task.Delay(TimeSpan.FromSeconds(1)).ConfigureAwait(false);
                 }
         }
 
@@ -89,6 +92,7 @@ namespace IF.APM.Client.Direct
         public override void Dispose()
         {
             _queue.CompleteAdding();
+            _processing.Wait();
             base.Dispose();
         }
 

@@ -129,7 +129,7 @@ namespace IF.APM.Client.Direct.Receiver
                     if (!AutoAcknowledge)
                     {
                         nacked = true;
-                        await Channel.BasicNackAsync(args.DeliveryTag, false, true).ConfigureAwait(false);
+                        await Channel.BasicNackAsync(args.DeliveryTag, false, !args.Redelivered).ConfigureAwait(false);
                     }
                 }
             }

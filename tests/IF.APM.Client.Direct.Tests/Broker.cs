@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using IF.APM.Client.Abstractions;
 using IF.APM.Client.Direct.Receiver;
 using IF.Encryption;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using RabbitMQ.Client;
 using Xunit;
@@ -94,6 +96,23 @@ namespace IF.APM.Client.Direct.Tests
         public void Dispose()
         {
             Receiver.Dispose();
+        }
+    }
+
+    internal sealed class ErrorCountingLogger : ILogger
+    {
+        private int _errors;
+
+        public int Errors => _errors;
+
+        public IDisposable BeginScope<TState>(TState state) => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception exception,
+            Func<TState, Exception, string> formatter)
+        {
+            if (logLevel == LogLevel.Error) Interlocked.Increment(ref _errors);
         }
     }
 }

@@ -9,6 +9,7 @@ using IF.APM.Client.Abstractions;
 using IF.APM.Client.Direct.Receiver;
 using IF.Encryption;
 using Microsoft.Extensions.Logging.Abstractions;
+using RabbitMQ.Client;
 using Xunit;
 
 namespace IF.APM.Client.Direct.Tests
@@ -45,17 +46,32 @@ namespace IF.APM.Client.Direct.Tests
         }
 
         [Fact]
-        public async Task High_speed_client_delivers_every_message_in_order()
+        public async Task High_speed_client_delivers_every_message_in_order_even_when_disposed_at_once()
         {
             var exchange = await Broker.NewExchangeAsync();
             using var inbox = await Inbox<Note>.StartAsync(exchange);
-            using var client = new HighSpeedDiagnosticClient(NullLogger.Instance, await Broker.ConnectAsync(), exchange);
+            var client = new HighSpeedDiagnosticClient(NullLogger.Instance, await Broker.ConnectAsync(), exchange);
 
             var texts = Enumerable.Range(1, 20).Select(i => "message " + i).ToArray();
             foreach (var text in texts)
                 await client.SendAsync(new Note { Text = text });
+            client.Dispose();
 
             Assert.Equal(texts, texts.Select(_ => inbox.Next().Message.Text).ToArray());
+        }
+
+        [Fact]
+        public async Task High_speed_client_waits_before_it_retries_a_closed_connection()
+        {
+            var log = new ErrorCountingLogger();
+            var connection = await Broker.ConnectAsync();
+            using var client = new HighSpeedDiagnosticClient(log, connection, await Broker.NewExchangeAsync());
+
+            await connection.CloseAsync();
+            await client.SendAsync(new Note { Text = "lost" });
+            await Task.Delay(TimeSpan.FromSeconds(1.5));
+
+            Assert.InRange(log.Errors, 1, 3);
         }
 
         [Fact]
@@ -145,7 +161,7 @@ namespace IF.APM.Client.Direct.Tests
         }
 
         [Fact]
-        public async Task Durable_receiver_requeues_a_message_whose_handler_throws_and_acknowledges_a_handled_one()
+        public async Task Durable_receiver_requeues_a_message_whose_handler_throws_once_and_acknowledges_a_handled_one()
         {
             var exchange = await Broker.NewExchangeAsync();
             using var client = await SparseClientAsync(exchange);
@@ -153,9 +169,15 @@ namespace IF.APM.Client.Direct.Tests
 
             using (var inbox = await Inbox<Note>.StartAsync(exchange, handler: context =>
                    {
-                       if (Interlocked.Increment(ref deliveries) == 1) throw new InvalidOperationException("handler failed");
+                       if (context.Message.Text == "always fails" || Interlocked.Increment(ref deliveries) == 1)
+                           throw new InvalidOperationException("handler failed");
                    }))
             {
+                // requeued once, then dropped
+                await client.SendAsync(new Note { Text = "always fails" });
+                Assert.Equal((false, true), (inbox.Next().Redelivered, inbox.Next().Redelivered));
+                inbox.AssertNoneArrives();
+
                 await client.SendAsync(new Note { Text = "first" });
                 Assert.False(inbox.Next().Redelivered);
                 var again = inbox.Next();
