@@ -8,7 +8,8 @@ namespace IF.APM.Client.Direct.Receiver
 
         public static BindingStrategy Custom(string match)
         {
-            return new(match); }
+            return new(match);
+        }
 
         public string AdditionalRoutingKeyComponents { get; }
 
